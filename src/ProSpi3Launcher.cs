@@ -188,8 +188,8 @@ namespace ProSpi3Launcher {
             }
             for (int i = 0; i < length; i++) {
               // Ring positions wrap at 4096, and output position p is stored in slot (p - 18) &
-              // 4095. Output position 0 therefore lands in slot 4078.
-              byte copied = ring[(start + offset + i) & 4095];
+              // 4095. Output position 0 therefore lands in slot 4078. The offset names a slot.
+              byte copied = ring[(offset + i) & 4095];
               ring[(start - 18 + i) & 4095] = copied;
               output[written++] = copied;
             }
