@@ -17,12 +17,13 @@ namespace ProSpi3Launcher.Tests {
           process.WaitForExit();
           Assert.Equal(0, process.ExitCode);
         }
+        string[] lines = File.ReadAllLines(printed);
         Assert.Equal(new[] {
           "--game_data_root=" + game, "--user_data_root=" + plan.UserDataFolder, "--cache_root=" + Path.Combine(ReleaseFiles.Local, "cache", language.ToLowerInvariant()),
           "--gpu_backend=d3d12", "--render_target_path_d3d12=rov", "--mnk_mode=true", "--resolution=1080p", "--resolution_scale=2"
-        }, File.ReadAllLines(printed).Take(8));
-        Assert.Contains("PROSPI3_ENGLISH=" + (language == "English" ? "1" : "0"), File.ReadAllLines(printed));
-        Assert.Contains("PROSPI3_PROFILE_LABEL=" + language.ToLowerInvariant(), File.ReadAllLines(printed));
+        }, lines.Take(8));
+        Assert.Contains("PROSPI3_ENGLISH=" + (language == "English" ? "1" : "0"), lines);
+        Assert.Contains("PROSPI3_PROFILE_LABEL=" + language.ToLowerInvariant(), lines);
       }
     }
 
