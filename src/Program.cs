@@ -46,7 +46,7 @@ namespace ProSpi3Launcher {
      // fifth argument replaces the default patch file.
      try { ReleaseFiles.ApplyArchivePatch(args[1],args[2],args.Length==5 ? args[4] : Path.Combine(ReleaseFiles.Root,"assets","english-assets.p3patch"),delegate(int value,string text) { if (value>=10) requested=true;},delegate(){return requested;});} catch(OperationCanceledException) { cancelled=true;}
      // Both the final output and any ".building-*" temporary files beside it must be gone.
-     if (!cancelled || File.Exists(args[2]) || Directory.GetFiles(Path.GetDirectoryName(args[2]),Path.GetFileName(args[2])+".building-*").Length!=0) throw new Exception("Cancellation did not clean up its temporary output.");
+     if (!cancelled || File.Exists(args[2]) || Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(args[2])),Path.GetFileName(args[2])+".building-*").Length!=0) throw new Exception("Cancellation did not clean up its temporary output.");
      File.WriteAllText(args[3],ReleaseFiles.Json.Serialize(new {cancellation_verified=true,temporary_output_removed=true,game_launched=false}));
      return 0;
     }
