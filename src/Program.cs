@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace ProSpi3Launcher {
  internal static class Program {
@@ -12,9 +10,9 @@ namespace ProSpi3Launcher {
   static int Main(string[] args) {
    try {
     if (args.Length > 0 && args[0] == "--verify-patch") {
-     if (args.Length != 4) return 2; var quick=Stopwatch.StartNew();
+     if (args.Length != 4) return 2; var stopwatch=Stopwatch.StartNew();
      ReleaseFiles.ApplyArchivePatch(args[1],args[2],Path.Combine(ReleaseFiles.Root,"assets","english-assets.p3patch"),delegate(int p,string m){},delegate(){return false;});
-     File.WriteAllText(args[3],ReleaseFiles.Json.Serialize(new {verified=true,elapsed_seconds=quick.Elapsed.TotalSeconds,output_sha256=ReleaseFiles.HashFile(args[2],delegate(){return false;}),game_launched=false}));
+     File.WriteAllText(args[3],ReleaseFiles.Json.Serialize(new {verified=true,elapsed_seconds=stopwatch.Elapsed.TotalSeconds,output_sha256=ReleaseFiles.HashFile(args[2],delegate(){return false;}),game_launched=false}));
      return 0;
     }
     if (args.Length > 0 && args[0] == "--self-test") {
@@ -53,8 +51,8 @@ namespace ProSpi3Launcher {
     if (args.Length > 0 && args[0] == "--check-install") {
      if (args.Length != 3) return 2;
      string game=ReleaseFiles.ValidateGame(args[1],delegate(){return false;});
-     string seed=ReleaseFiles.PrepareEnglish(game,delegate(int p,string m){},delegate(){return false;});
-     File.WriteAllText(args[2],ReleaseFiles.Json.Serialize(new {installation_verified=true,english_archive_sha256=ReleaseFiles.HashFile(Path.Combine(seed,"cdvdroot","baseball.fbd"),delegate(){return false;}),game_launched=false}));
+     string englishFolder=ReleaseFiles.PrepareEnglish(game,delegate(int p,string m){},delegate(){return false;});
+     File.WriteAllText(args[2],ReleaseFiles.Json.Serialize(new {installation_verified=true,english_archive_sha256=ReleaseFiles.HashFile(Path.Combine(englishFolder,"cdvdroot","baseball.fbd"),delegate(){return false;}),game_launched=false}));
      return 0;
     }
     // Only the preview and the window need visual styles, and these must be set before any form is
@@ -84,7 +82,7 @@ namespace ProSpi3Launcher {
   static void PreparePreview(Control control) {
    // Reading Handle creates the window handle, so a form that is never shown can still lay out and
    // draw. Layout runs again after the children are prepared.
-   var keep=control.Handle; control.PerformLayout(); foreach(Control child in control.Controls) PreparePreview(child); control.PerformLayout();
+   var handle=control.Handle; control.PerformLayout(); foreach(Control child in control.Controls) PreparePreview(child); control.PerformLayout();
   }
   static void DescribeControls(Control control,List<object> result) {
    result.Add(new {type=control.GetType().Name,text=control.Text,bounds=control.Bounds.ToString(),client=control.ClientSize.ToString()});
