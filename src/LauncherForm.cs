@@ -256,7 +256,7 @@ namespace ProSpi3Launcher
             }
             catch (Exception) { }
             var settings = new Settings();
-            string bundled = Path.Combine(ReleaseFiles.Root, "local", "disc");
+            string bundled = Path.Combine(ReleaseFiles.Local, "disc");
             if (File.Exists(Path.Combine(bundled, "default.xex")))
                 settings.GameFolder = bundled;
             return settings;
@@ -330,17 +330,16 @@ namespace ProSpi3Launcher
                 Func<bool> cancelled = () => worker.CancellationPending;
                 // The saved folder is the one ValidateGame returns, not the raw text box value.
                 settings.GameFolder = ReleaseFiles.ValidateGame(settings.GameFolder, cancelled);
-                // This local string is the folder the plan runs from: the prepared copy for
-                // English, or the chosen folder as-is for Japanese. It is not the game process
-                // field.
-                string game = settings.Language == "English"
+                // The folder the plan runs from: the prepared copy for English, or the chosen
+                // folder as-is for Japanese.
+                string folder = settings.Language == "English"
                     ? ReleaseFiles.PrepareEnglish(settings.GameFolder, (value, text) => worker.ReportProgress(value, text), cancelled)
                     : settings.GameFolder;
                 // The Japanese path reports no progress, so cancellation is checked here too. The
                 // settings file is written only after validation and preparation succeed, so a
                 // cancelled or failed run never overwrites the saved settings.
                 if (cancelled()) throw new OperationCanceledException();
-                var plan = ReleaseFiles.MakePlan(settings, game);
+                var plan = ReleaseFiles.MakePlan(settings, folder);
                 Directory.CreateDirectory(ReleaseFiles.Local);
                 File.WriteAllText(Path.Combine(ReleaseFiles.Local, "launcher-settings.json"), ReleaseFiles.Json.Serialize(settings));
                 e.Result = plan;
