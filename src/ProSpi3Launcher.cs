@@ -160,7 +160,7 @@ namespace ProSpi3Launcher {
       if (size == 0 || size > 64 * 1024 * 1024 || size != BigWord(data, 14)) {
         throw new InvalidDataException("Invalid compressed resource size.");
       }
-      byte[] output = new byte[(int)size];
+      byte[] output = new byte[size];
       byte[] ring = new byte[4096];
       int written = 0;
       // Compressed data starts right after the 18-byte header.
